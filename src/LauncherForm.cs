@@ -297,7 +297,7 @@ namespace GarsaDex {
             // Releasing capture and sending WM_NCLBUTTONDOWN with HTCAPTION makes Windows treat
             // the press as one on a title bar, so the borderless window moves with the mouse.
             NativeMethods.ReleaseCapture();
-            NativeMethods.SendMessage(Handle, NativeMethods.WM_NCLBUTTONDOWN, (IntPtr)NativeMethods.HTCAPTION, IntPtr.Zero);
+            NativeMethods.SendMessage(Handle, NativeMethods.WmNcLbuttonDown, (IntPtr)NativeMethods.HtCaption, IntPtr.Zero);
         }
         protected override void Dispose(bool disposing) {
             // The form owns both Bitmap copies made by LoadImage; either may be null when its file
