@@ -487,6 +487,7 @@ namespace GarsaDex
             if (e.KeyCode == Keys.Escape) { Close(); e.Handled = true; return; }
             if (e.KeyCode == Keys.F5) { BeginPatch(false); e.Handled = true; return; }
             if (e.KeyCode == Keys.F6) { BeginPatch(true); e.Handled = true; return; }
+            if (e.KeyCode == Keys.F2) { ShowPatcherSettings(); e.Handled = true; return; }
             if (e.KeyCode == Keys.Tab)
             {
                 var order = new[] { ArtAction.Play, ArtAction.Update, ArtAction.Repair, ArtAction.Settings,
