@@ -39,6 +39,9 @@ namespace GarsaDex {
     /// </summary>
     static class PatcherEngine {
         const int BufferSize = 81920;
+        // A fetch reports at its first block, then once a mebibyte, so a fast download does not
+        // flood the window with repaints.
+        const long ReportEvery = 1 << 20;
 
         /// <summary>
         /// Checks every manifest entry and installs each missing or changed file. A fetched file
@@ -108,8 +111,7 @@ namespace GarsaDex {
                 string hash = split < 0 ? line : line.Substring(0, split);
                 string path = split < 0 ? "" : line.Substring(split).Trim().TrimStart('*').Replace('\\', '/');
                 // A path must stay inside the install folder, so rooted paths and ".." are refused.
-                if (hash.Length != 64 || !IsHex(hash) || path.Length == 0 || path.StartsWith("/")
-                    || Path.IsPathRooted(path) || Array.IndexOf(path.Split('/'), "..") >= 0)
+                if (hash.Length != 64 || !IsHex(hash) || path.Length == 0 || Path.IsPathRooted(path) || Array.IndexOf(path.Split('/'), "..") >= 0)
                     throw new InvalidDataException("A linha " + (number + 1) + " do manifesto não pôde ser lida: " + line);
                 entries.Add(new KeyValuePair<string, string>(hash, path));
             }
@@ -148,12 +150,14 @@ namespace GarsaDex {
                 using (FileStream target = File.Create(destination))
                 using (var sha = SHA256.Create()) {
                     var buffer = new byte[BufferSize];
-                    long copied = 0;
+                    long copied = 0, reported = -ReportEvery;
                     int read;
                     while ((read = source.Read(buffer, 0, buffer.Length)) > 0) {
                         target.Write(buffer, 0, read);
                         sha.TransformBlock(buffer, 0, read, null, 0);
                         copied += read;
+                        if (copied - reported < ReportEvery) continue;
+                        reported = copied;
                         // A share of the entry's slice of the run, so the bar moves during a large
                         // file.
                         int share = length > 0 ? (int)(copied * 100 / length) : 0;
