@@ -18,7 +18,18 @@ namespace GarsaDex.Tests {
     static class Install {
         public static readonly string Directory = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
         public const string Game = "Fusion2-normal-dsfix.exe";
-        public static string Log { get { return Path.Combine(Directory, "stand-in.log"); } }
+        static string Log { get { return Path.Combine(Directory, "stand-in.log"); } }
+
+        /// <summary>
+        /// Pumps until a stand-in has written its whole line, then takes the log away and returns
+        /// it without the line break ("" after 30 seconds).
+        /// </summary>
+        public static string TakeLog() {
+            string text = "";
+            Pump(() => File.Exists(Log) && (text = File.ReadAllText(Log)).EndsWith(Environment.NewLine));
+            File.Delete(Log);
+            return text.Trim();
+        }
 
         public static void Reset(bool game, string ini = null) {
             foreach (string name in new[] { "launcher.ini", "stand-in.log", Game, "config.exe" })

@@ -95,8 +95,7 @@ namespace GarsaDex.Tests {
                 Install.Call(form, "OnMouseUp", At(form, 229, 517, 145, 100));
                 Install.Call(form, "OnMouseDown", At(form, 529, 517, 150, 100));
                 Install.Call(form, "OnMouseUp", At(form, 529, 517, 150, 100));
-                Assert.True(Install.Pump(() => File.Exists(Install.Log)));
-                Assert.Equal("config.exe " + Install.Directory, File.ReadAllText(Install.Log).Trim());
+                Assert.Equal("config.exe " + Install.Directory, Install.TakeLog());
             }
         }
 
@@ -106,8 +105,8 @@ namespace GarsaDex.Tests {
             LauncherArtForm form = Open();
             Key(form, Keys.Tab);
             Key(form, Keys.Enter);
-            Assert.True(Install.Pump(() => form.IsDisposed && File.Exists(Install.Log)));
-            Assert.Equal(Install.Game + " " + Install.Directory, File.ReadAllText(Install.Log).Trim());
+            Assert.Equal(Install.Game + " " + Install.Directory, Install.TakeLog());
+            Assert.True(form.IsDisposed);
         }
 
         [Fact]

@@ -39,8 +39,8 @@ namespace GarsaDex.Tests {
             Install.Reset(true);
             LauncherV2 form = Open();
             Click(form, "playButton");
-            Assert.True(Install.Pump(() => form.IsDisposed && File.Exists(Install.Log)));
-            Assert.Equal(Install.Game + " " + Install.Directory, File.ReadAllText(Install.Log).Trim());
+            Assert.Equal(Install.Game + " " + Install.Directory, Install.TakeLog());
+            Assert.True(form.IsDisposed);
         }
 
         [Fact]
@@ -80,14 +80,13 @@ namespace GarsaDex.Tests {
             Install.Reset(true, Install.Source(out root, "patched/a.txt", "a"));
             LauncherV2 form = Open();
             Click(form, "playButton");
-            Assert.True(Install.Pump(() => form.IsDisposed && File.Exists(Install.Log)));
+            Assert.Equal(Install.Game + " " + Install.Directory, Install.TakeLog());
             Assert.Equal("1 arquivos conferidos; 1 atualizados.", Status(form));
             Assert.Equal("a", File.ReadAllText(Path.Combine(Install.Directory, "patched", "a.txt")));
 
-            File.Delete(Install.Log);
             form = Open();
             Click(form, "playButton");
-            Assert.True(Install.Pump(() => form.IsDisposed && File.Exists(Install.Log)));
+            Assert.Equal(Install.Game + " " + Install.Directory, Install.TakeLog());
             Assert.Equal("Nenhuma nova versão disponível.", Status(form));
         }
 
