@@ -52,7 +52,7 @@ namespace GarsaDex {
             int updated = 0;
             for (int i = 0; i < entries.Count; i++) {
                 string hash = entries[i].Key, relativePath = entries[i].Value;
-                progress(new PatchProgress("Conferindo " + relativePath + " (" + (i + 1) + "/" + entries.Count + ")", i * 100 / entries.Count));
+                progress(Checking(relativePath, i, entries.Count));
                 string target = LocalPath(installDirectory, relativePath);
                 if (IsCurrent(target, hash)) continue;
 
@@ -81,7 +81,7 @@ namespace GarsaDex {
         public static bool NeedsUpdate(string installDirectory, string manifestLocation, string filesBaseLocation, Action<PatchProgress> progress) {
             List<KeyValuePair<string, string>> entries = ReadManifest(manifestLocation);
             for (int i = 0; i < entries.Count; i++) {
-                progress(new PatchProgress("Conferindo " + entries[i].Value + " (" + (i + 1) + "/" + entries.Count + ")", i * 100 / entries.Count));
+                progress(Checking(entries[i].Value, i, entries.Count));
                 if (!IsCurrent(LocalPath(installDirectory, entries[i].Value), entries[i].Key)) return true;
             }
             progress(new PatchProgress("Arquivos conferidos.", 100));
@@ -98,7 +98,7 @@ namespace GarsaDex {
                 long length;
                 using (Stream stream = OpenSource(manifestLocation, out length))
                 using (var reader = new StreamReader(stream, Encoding.UTF8)) text = reader.ReadToEnd();
-            } catch (Exception ex) when (ex is IOException || ex is WebException || ex is UnauthorizedAccessException) {
+            } catch (Exception ex) when (IsReadFailure(ex)) {
                 throw new IOException("Não foi possível ler o manifesto em " + manifestLocation + ": " + ex.Message, ex);
             }
 
@@ -116,6 +116,18 @@ namespace GarsaDex {
                 entries.Add(new KeyValuePair<string, string>(hash, path));
             }
             return entries;
+        }
+
+        static PatchProgress Checking(string relativePath, int index, int count) {
+            return new PatchProgress("Conferindo " + relativePath + " (" + (index + 1) + "/" + count + ")", index * 100 / count);
+        }
+
+        /// <summary>
+        /// The failures of reading a location that become a Portuguese message; anything else
+        /// passes through unchanged.
+        /// </summary>
+        static bool IsReadFailure(Exception ex) {
+            return ex is IOException || ex is WebException || ex is UnauthorizedAccessException;
         }
 
         static bool IsHex(string value) {
@@ -167,7 +179,7 @@ namespace GarsaDex {
                     sha.TransformFinalBlock(buffer, 0, 0);
                     return ToHex(sha.Hash);
                 }
-            } catch (Exception ex) when (ex is IOException || ex is WebException || ex is UnauthorizedAccessException) {
+            } catch (Exception ex) when (IsReadFailure(ex)) {
                 throw new IOException("Não foi possível baixar " + relativePath + ": " + ex.Message, ex);
             }
         }
