@@ -465,7 +465,7 @@ namespace GarsaDex
                 // A press outside every hotspot starts no button press. Capture is released and
                 // the message is sent to the window itself instead.
                 NativeMethods.ReleaseCapture();
-                NativeMethods.SendMessage(Handle, 0xA1, new IntPtr(2), IntPtr.Zero);
+                NativeMethods.SendMessage(Handle, NativeMethods.WmNcLbuttonDown, (IntPtr)NativeMethods.HtCaption, IntPtr.Zero);
             }
         }
 
