@@ -361,8 +361,8 @@ namespace GarsaDex
             {
                 // A moving spark suggests activity while idle; the real percentage is drawn
                 // once work is under way.
-                float seconds = (float)(animationClock.Elapsed.TotalSeconds * 67 % 375) - 26;
-                var spark = new RectangleF(294 + seconds, 667, 50, 5);
+                float sparkOffset = (float)(animationClock.Elapsed.TotalSeconds * 67 % 375) - 26;
+                var spark = new RectangleF(294 + sparkOffset, 667, 50, 5);
                 GraphicsState state = g.Save();
                 g.SetClip(new RectangleF(294, 667, 323, 5), CombineMode.Intersect);
                 using (var brush = new LinearGradientBrush(spark, Color.FromArgb(0, 255, 176, 69), Color.FromArgb(0, 255, 176, 69), 0f)
