@@ -594,12 +594,9 @@ namespace GarsaDex
                         result = PatcherEngine.Apply(installDirectory, config.ManifestLocation, config.FilesBaseLocation, ReportPatchProgress);
                 }
                 catch (Exception error) { failure = error; }
-                // The results are copied into fresh locals before the callback is queued to the UI
-                // thread, which later runs FinishPatch with them.
-                PatchResult finishedResult = result; Exception finishedFailure = failure; bool finalNoNewRelease = noNewRelease;
                 // If the form is already disposed or has no handle, FinishPatch never runs and
                 // busy stays set.
-                if (!IsDisposed && IsHandleCreated) BeginInvoke((Action)(() => FinishPatch(finishedResult, finishedFailure, launchAfterPatch, finalNoNewRelease)));
+                if (!IsDisposed && IsHandleCreated) BeginInvoke((Action)(() => FinishPatch(result, failure, launchAfterPatch, noNewRelease)));
             });
         }
 

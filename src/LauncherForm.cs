@@ -238,11 +238,10 @@ namespace GarsaDex {
                 try {
                     result = PatcherEngine.Apply(installDirectory, config.ManifestLocation, config.FilesBaseLocation, ReportPatchProgress);
                 } catch (Exception exception) { failure = exception; }
-                Exception finalFailure = failure; PatchResult finalResult = result;
                 // If the form is disposed or has no handle, the result is dropped and FinishPatch
                 // does not run.
                 if (!IsDisposed && IsHandleCreated)
-                    BeginInvoke(new Action(delegate { FinishPatch(finalResult, finalFailure); }));
+                    BeginInvoke(new Action(delegate { FinishPatch(result, failure); }));
             });
         }
         /// <summary>

@@ -292,10 +292,9 @@ namespace GarsaDex {
                     if (!noNewRelease) outcome = PatcherEngine.Apply(installDirectory, config.ManifestLocation,
                         config.FilesBaseLocation, ReportPatchProgress);
                 } catch (Exception ex) { failure = ex; }
-                Exception finalFailure = failure; PatchResult finalResult = outcome; bool finalNoNewRelease = noNewRelease;
                 // BeginInvoke needs a live window handle, so nothing is posted once the form is
                 // gone.
-                if (!IsDisposed && IsHandleCreated) BeginInvoke(new Action(delegate { FinishPatch(finalResult, finalFailure, launchAfterPatch, finalNoNewRelease); }));
+                if (!IsDisposed && IsHandleCreated) BeginInvoke(new Action(delegate { FinishPatch(outcome, failure, launchAfterPatch, noNewRelease); }));
             });
         }
 
